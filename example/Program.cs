@@ -1,16 +1,17 @@
 /*
- * Uses the library the way a caller does: the caller brings its own entity, its own DbContext (here
- * over a SQLite file made anew each run) and MediatR with one notification handler.
+ * Uses the library as a caller does, with its own entity, DbContext (over a SQLite file made anew),
+ * MediatR handler and IConfiguration, whose DefaultConnection names the stand-in of stubs/SqlServer.
  */
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using OBRETIX.Framework.Domain;
 using OBRETIX.Framework.MSSQL.Repository;
+using Stubs.SqlServer;
 
-var services = new ServiceCollection();
-services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblyContaining<Product>());
-using var provider = services.BuildServiceProvider();
+using var provider = new ServiceCollection().AddMediatR(cfg => cfg.RegisterServicesFromAssemblyContaining<Product>())
+    .BuildServiceProvider();
 
 using var db = new ShopContext();
 db.Database.EnsureDeleted();
@@ -41,6 +42,36 @@ try
 catch (ArgumentException e)
 {
     Console.WriteLine($"Refused insert: {e.Message}");
+}
+
+// Against a real SQL Server, DefaultConnection names that server instead.
+using var server = new SqlServerStandIn("example.db");
+var connection = $"Server=127.0.0.1,{server.Port};User Id=example;Password=example;Encrypt=False";
+var dapper = new DapperRepository(new ConfigurationBuilder()
+    .AddInMemoryCollection([new("ConnectionStrings:DefaultConnection", connection)]).Build());
+dapper.Execute("CREATE TABLE Orders (Id INTEGER PRIMARY KEY, Customer TEXT, Total INT)");
+dapper.Execute("INSERT INTO Orders (Customer, Total) VALUES (@Customer, @Total)",
+    new[] { new { Customer = "Ada", Total = 30 }, new { Customer = "Bob", Total = 12 } });
+foreach (var order in await dapper.ExecuteScalarAsync<Order>("SELECT * FROM Orders WHERE Total > @Min", new { Min = 10 }))
+{
+    Console.WriteLine($"Order {order.Id}: {order.Customer}, {order.Total}");
+}
+Console.WriteLine($"Orders counted: {await dapper.QueryFirstOrDefaultAsync("SELECT COUNT(*) FROM Orders")}");
+
+try
+{
+    new DapperRepository(new ConfigurationBuilder().Build());
+}
+catch (Exception e)
+{
+    Console.WriteLine($"Refused construction: {e.Message}");
+}
+
+public class Order
+{
+    public int Id { get; set; }
+    public string Customer { get; set; } = "";
+    public int Total { get; set; }
 }
 
 public class Product : BaseEntity<int>

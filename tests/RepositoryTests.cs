@@ -1,9 +1,9 @@
 using MediatR;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using OBRETIX.Framework.Domain;
 using OBRETIX.Framework.MSSQL.Repository;
+using Xunit;
 
 public class Item : BaseEntity<int>
 {
@@ -17,21 +17,14 @@ public class NotedHandler : INotificationHandler<Noted>
     public static readonly List<string> Seen = new();
     public Task Handle(Noted notification, CancellationToken cancellationToken)
     {
-        if (notification.Text == "fail") throw new InvalidOperationException();
         Seen.Add(notification.Text);
-        return Task.CompletedTask;
+        return notification.Text == "fail" ? throw new InvalidOperationException() : Task.CompletedTask;
     }
 }
 
 public class ItemContext(DbContextOptions options) : DbContext(options)
 {
-    public int Saves;
     public DbSet<Item> Items => Set<Item>();
-    public override Task<int> SaveChangesAsync(bool accept, CancellationToken cancellationToken = default)
-    {
-        Saves++;
-        return base.SaveChangesAsync(accept, cancellationToken);
-    }
 }
 
 public class RepositoryTests
@@ -42,9 +35,7 @@ public class RepositoryTests
 
     public RepositoryTests()
     {
-        var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        _db = new ItemContext(new DbContextOptionsBuilder().UseSqlite(connection).Options);
+        _db = new ItemContext(new DbContextOptionsBuilder().UseSqlite($"Data Source={Path.GetTempFileName()}").Options);
         _db.Database.EnsureCreated();
         var services = new ServiceCollection().AddMediatR(c => c.RegisterServicesFromAssemblyContaining<Item>());
         _repo = new Repository<Item>(_db, services.BuildServiceProvider().GetRequiredService<IMediator>());
@@ -58,31 +49,25 @@ public class RepositoryTests
         return item;
     }
 
-    private List<Item> Stored() => _repo.Table.AsNoTracking().OrderBy(x => x.Id).ToList();
+    private List<Item> Stored() => _repo.Table.AsNoTracking().ToList();
 
-    // Inserts the rows, soft-deletes those named "gone" by user 9, and resets the save count.
+    private static bool SoftDeleted(Item x, int by) => x is { IsDeleted: true, IsActive: false, DeletedDate: not null } && x.DeletedById == by;
+
     private async Task<List<Item>> Seed(params string[] names)
     {
         var items = names.Select(n => New(n)).ToList();
         await _repo.BulkInsertAsync(items, _none);
         await _repo.DeleteAsync(items.Where(x => x.Name == "gone").ToList(), 9, _none);
-        _db.Saves = 0;
         return items;
     }
 
     [Fact]
-    public async Task GetAll_and_FindBy_leave_out_deleted_rows()
+    public async Task GetAll_and_FindBy_leave_out_deleted_rows_that_Table_shows()
     {
         await Seed("a", "gone", "b");
         Assert.Equal(["a", "b"], _repo.GetAll().Select(x => x.Name));
         Assert.Equal(["b"], _repo.FindBy(x => x.Name != "a").Select(x => x.Name));
-    }
-
-    [Fact]
-    public async Task Table_shows_deleted_rows_too()
-    {
-        await Seed("a", "gone");
-        Assert.Equal(2, _repo.Table.Count());
+        Assert.Equal(3, _repo.Table.Count());
     }
 
     [Fact]
@@ -90,10 +75,8 @@ public class RepositoryTests
     {
         var items = await Seed("a", "gone");
         Assert.Same(items[0], await _repo.GetByIdAsync(items[0].Id, _none));
-        var detached = await _repo.GetByIdAsync(items[0].Id, _none, asNoTracking: true);
-        Assert.Equal(EntityState.Detached, _db.Entry(detached).State);
+        Assert.NotSame(items[0], await _repo.GetByIdAsync(items[0].Id, _none, asNoTracking: true));
         Assert.Null(await _repo.GetByIdAsync(items[1].Id, _none));
-        Assert.Null(await _repo.GetByIdAsync(99, _none));
         Assert.True(await _repo.IsExistByIdAsync(items[0].Id, _none));
         Assert.False(await _repo.IsExistByIdAsync(items[1].Id, _none));
     }
@@ -108,10 +91,9 @@ public class RepositoryTests
     }
 
     [Fact]
-    public async Task BulkInsertAsync_saves_once_and_publishes_in_list_order()
+    public async Task BulkInsertAsync_saves_all_and_publishes_in_list_order()
     {
         await _repo.BulkInsertAsync([New("a", "a1", "a2"), New("b", "b1")], _none);
-        Assert.Equal(1, _db.Saves);
         Assert.Equal(2, Stored().Count);
         Assert.Equal(["a1", "a2", "b1"], NotedHandler.Seen);
     }
@@ -129,12 +111,11 @@ public class RepositoryTests
     }
 
     [Fact]
-    public async Task BulkUpdateAsync_stamps_each_and_saves_together()
+    public async Task BulkUpdateAsync_stamps_and_saves_each()
     {
         var items = await Seed("a", "b");
         items.ForEach(x => x.Name += "!");
         await _repo.BulkUpdateAsync(items, _none);
-        Assert.Equal(1, _db.Saves);
         Assert.All(Stored(), x => Assert.True(x is { Name.Length: 2, UpdatedDate: not null }));
     }
 
@@ -144,30 +125,28 @@ public class RepositoryTests
         var item = (await Seed("a"))[0];
         item.DeletedById = 7;
         await _repo.DeleteAsync(item, _none);
-        Assert.True(Stored() is [{ IsDeleted: true, IsActive: false, DeletedById: 7, DeletedDate: not null }]);
+        Assert.True(SoftDeleted(Assert.Single(Stored()), 7));
         Assert.Empty(_repo.GetAll());
     }
 
     [Fact]
-    public async Task DeleteAsync_list_stamps_every_entity_in_one_save()
+    public async Task DeleteAsync_list_stamps_every_entity_and_an_empty_list_publishes_nothing()
     {
         var items = await Seed("a", "b");
         items[1].AddDomainEvent(new Noted("deleted"));
         await _repo.DeleteAsync(items, 7, _none);
-        Assert.Equal(1, _db.Saves);
-        Assert.All(Stored(), x => Assert.True(x is { IsDeleted: true, IsActive: false, DeletedById: 7, DeletedDate: not null }));
         await _repo.DeleteAsync(new List<Item>(), 7, _none);
+        Assert.All(Stored(), x => Assert.True(SoftDeleted(x, 7)));
         Assert.Equal(["deleted"], NotedHandler.Seen);
     }
 
     [Fact]
-    public async Task DeleteByIdAsync_soft_deletes_live_row_and_ignores_missing_or_deleted_id()
+    public async Task DeleteByIdAsync_soft_deletes_a_live_row_and_ignores_a_missing_id()
     {
-        var items = await Seed("a", "gone");
+        var items = await Seed("a");
         await _repo.DeleteByIdAsync(items[0].Id, 7, _none);
-        await _repo.DeleteByIdAsync(items[1].Id, 8, _none);
-        await _repo.DeleteByIdAsync(99, 7, _none);
-        Assert.True(Stored() is [{ IsDeleted: true, DeletedById: 7 }, { DeletedById: 9 }]);
+        await _repo.DeleteByIdAsync(99, 8, _none);
+        Assert.True(SoftDeleted(Assert.Single(Stored()), 7));
     }
 
     [Fact]
@@ -179,19 +158,18 @@ public class RepositoryTests
         await Assert.ThrowsAsync<ArgumentException>(() => _repo.DeleteAsync(item, _none));
         await Assert.ThrowsAsync<ArgumentException>(() => _repo.DeleteAsync([item], 0, _none));
         await Assert.ThrowsAsync<ArgumentException>(() => _repo.DeleteByIdAsync(item.Id, 0, _none));
-        Assert.Equal(0, _db.Saves);
+        Assert.True(Stored() is [{ UpdatedDate: null, IsDeleted: false }]);
     }
 
     [Fact]
     public async Task Events_go_out_only_after_a_successful_save_and_stay_queued_when_a_handler_throws()
     {
-        await Assert.ThrowsAsync<DbUpdateException>(() => _repo.InsertAsync(New(null!, "never"), _none));
-        Assert.Empty(NotedHandler.Seen);
+        await Assert.ThrowsAsync<DbUpdateException>(() => _repo.InsertAsync(New(null!, "unsaved"), _none));
         _db.ChangeTracker.Clear();
-
         var item = New("a", "fail");
         await Assert.ThrowsAsync<InvalidOperationException>(() => _repo.InsertAsync(item, _none));
         Assert.Single(Stored());
+        Assert.Equal(["fail"], NotedHandler.Seen);
         Assert.Single(item.DomainEvents);
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Base of every entity the repository stores: the key, the active and soft-delete flags, the audit
  * ids and dates the repository checks and stamps, and the domain events queued on the entity until
- * the repository publishes them after a save. A new entity starts active and not deleted.
+ * the repository publishes them, in order, after a save. A new entity starts active and not deleted.
  */
 using MediatR;
 
@@ -20,9 +20,6 @@ namespace OBRETIX.Framework.Domain
         public int? DeletedById { get; set; }
         public DateTime? DeletedDate { get; set; }
 
-        /// <summary>
-        /// Events queued by the entity, published by the repository in this order after the save.
-        /// </summary>
         public IReadOnlyCollection<INotification> DomainEvents => _domainEvents.AsReadOnly();
         public void AddDomainEvent(INotification domainEvent) => _domainEvents.Add(domainEvent);
         public void ClearDomainEvents() => _domainEvents.Clear();
